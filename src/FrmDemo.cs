@@ -56,6 +56,7 @@ namespace QFile
             statusStrip1.BringToFront();
 
             this.txtSearch.SearchSubmitted += TxtSearch_SearchSubmitted;
+            this.txtSearch.SearchCancelRequested += TxtSearch_SearchCancelRequested;
         }
 
         private void InitStatusStrip()
@@ -166,6 +167,17 @@ namespace QFile
 
             listView1.DoubleClick -= ListView1_DoubleClick;
             listView1.DoubleClick += ListView1_DoubleClick;
+
+            listView1.MouseUp -= ListView1_MouseUp;
+            listView1.MouseUp += ListView1_MouseUp;
+        }
+
+        private void ListView1_MouseUp(object sender, MouseEventArgs e)
+        {
+            if (e.Button != MouseButtons.Right)
+                return;
+
+            shellContextMenu.Show(GetShellMenuTargetPath(), listView1.PointToScreen(e.Location));
         }
 
         private void ListView1_HandleCreated(object sender, EventArgs e)
@@ -415,6 +427,7 @@ namespace QFile
             }
             catch (OperationCanceledException)
             {
+                FlushSearchUiUpdates();
                 UpdateSearchStatus("搜索已取消。");
             }
             catch (System.ComponentModel.Win32Exception ex)
@@ -454,6 +467,14 @@ namespace QFile
                 {
                     searchUiTimer.Stop();
                 }
+            }
+        }
+
+        private void TxtSearch_SearchCancelRequested(object sender, EventArgs e)
+        {
+            if (searchCancellation != null)
+            {
+                searchCancellation.Cancel();
             }
         }
 
@@ -728,6 +749,10 @@ namespace QFile
 
         private void button1_Click(object sender, EventArgs e)
         {
+            using (var frmSetting = new FrmSetting())
+            {
+                frmSetting.ShowDialog(this);
+            }
         }
         private string GetShellMenuTargetPath()
         {

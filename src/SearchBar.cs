@@ -907,7 +907,7 @@ namespace QFile
                     return null;
                 }
 
-                return root.EndsWith("\\", StringComparison.Ordinal) ? root : root + "\\";
+                return root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ? root : root + Path.DirectorySeparatorChar;
             }
             catch
             {
