@@ -132,10 +132,12 @@ namespace QFile
             return results;
         }
 
-        private bool IsMatch(string name, FileAttributes attributes, UsnSearchOptions options)
+        /// <summary>
+        /// Callers pass files only; folders never match.
+        /// </summary>
+        private bool IsMatch(string name, UsnSearchOptions options)
         {
-            return (attributes & FileAttributes.Directory) == 0 &&
-                   name.IndexOf(options.Keyword, StringComparison.OrdinalIgnoreCase) >= 0 &&
+            return name.IndexOf(options.Keyword, StringComparison.OrdinalIgnoreCase) >= 0 &&
                    options.Extensions.Contains(Path.GetExtension(name));
         }
 
@@ -194,7 +196,7 @@ namespace QFile
                                 pending.Push((DirectoryInfo)info);
                             }
                         }
-                        else if (IsMatch(info.Name, attributes, options) &&
+                        else if (IsMatch(info.Name, options) &&
                                  AddResult(info.Name, info.FullName, attributes, options, results, cancellationToken))
                         {
                             return;
@@ -223,16 +225,7 @@ namespace QFile
                 return false;
             }
 
-            string volumeRoot;
-            try
-            {
-                volumeRoot = Path.GetPathRoot(Path.GetFullPath(options.RootPath));
-            }
-            catch (Exception ex)
-            {
-                reason = ex.Message;
-                return false;
-            }
+            string volumeRoot = Path.GetPathRoot(Path.GetFullPath(options.RootPath));
 
             if (string.IsNullOrEmpty(volumeRoot) || volumeRoot.Length < 2 || volumeRoot[1] != ':')
             {
@@ -293,7 +286,7 @@ namespace QFile
                                 {
                                     directories[fileReference] = new KeyValuePair<string, ulong>(name, parentReference);
                                 }
-                                else if (IsMatch(name, attributes, options))
+                                else if (IsMatch(name, options))
                                 {
                                     matches.Add(Tuple.Create(name, parentReference, attributes));
                                 }
