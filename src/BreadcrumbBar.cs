@@ -176,7 +176,9 @@ namespace QFile
             // Layout is suspended while the whole button row is rebuilt, so the panel lays out
             // only once.
             _panel.SuspendLayout();
-            _panel.Controls.Clear();
+            // Disposing a button or separator also removes it from the panel and frees its handle.
+            while (_panel.Controls.Count > 0)
+                _panel.Controls[0].Dispose();
 
             List<BreadcrumbItem> items = GetBreadcrumbItems(path);
 
@@ -241,8 +243,9 @@ namespace QFile
             if (string.IsNullOrWhiteSpace(parentPath) || !Directory.Exists(parentPath))
                 return;
 
-            // A new menu is built on every click and is not disposed here.
+            // A new menu is built on every click and is disposed once it has closed.
             ContextMenuStrip menu = new ContextMenuStrip();
+            menu.Closed += (s, e) => menu.BeginInvoke((Action)menu.Dispose);
 
             try
             {
@@ -477,11 +480,12 @@ namespace QFile
             string trimmed = input.Trim();
 
             // 去掉引号（剪贴板里复制路径时可能带引号）
-            if ((trimmed.StartsWith("\"") && trimmed.EndsWith("\"")) ||
-                (trimmed.StartsWith("'") && trimmed.EndsWith("'")))
+            if (trimmed.Length >= 2 &&
+                ((trimmed.StartsWith("\"") && trimmed.EndsWith("\"")) ||
+                (trimmed.StartsWith("'") && trimmed.EndsWith("'"))))
             {
                 // The quotes are removed only when they match at both ends; a single quote
-                // character on its own becomes an empty string.
+                // character on its own is left as it is.
                 trimmed = trimmed.Substring(1, trimmed.Length - 2);
             }
 

@@ -253,8 +253,14 @@ namespace QFile
                         UseShellExecute = true
                     });
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(
+                        this,
+                        ex.Message,
+                        "打开文件失败",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Error);
                 }
             }
         }
@@ -411,7 +417,7 @@ namespace QFile
                         cancellationToken);
 
                     // Returning here still runs the finally block, so queued results are flushed
-                    // and the timer is stopped.
+                    // and the timer is stopped unless a newer search has started.
                     if (cancellationToken.IsCancellationRequested)
                     {
                         return;
@@ -463,7 +469,7 @@ namespace QFile
 
                 FlushSearchUiUpdates();
 
-                if (searchUiTimer != null)
+                if (searchUiTimer != null && searchCancellation.Token == cancellationToken)
                 {
                     searchUiTimer.Stop();
                 }

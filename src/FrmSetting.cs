@@ -140,9 +140,8 @@ namespace QFile
                 // 默认新建标签页路径（带 JsonKey 以便持久化）
                 AddTextRow("新建标签页默认路径", "点击主界面新建标签页时默认打开的文件夹路径", "C:\\", "DefaultNewPagePath");
 
-                // This row has no JsonKey and no registry key. Its state therefore lives only in
-                // the control, and SettingChanged reports it under a generated GUID Id.
-                AddToggleRow("以管理员身份运行以启用高速USN", "管理员模式可使用 NTFS USN Journal 进行快速枚举；否则自动降级为普通遍历。", false);
+                // This row has no registry key. It is saved to config.json under its JsonKey.
+                AddToggleRow("以管理员身份运行以启用高速USN", "管理员模式可使用 NTFS USN Journal 进行快速枚举；否则自动降级为普通遍历。", false, null, null, "AdminUsnJournal");
                 try
                 {
                     // 重新计算分组宽度以根据布局自适应
@@ -164,9 +163,9 @@ namespace QFile
         }
 
         // Fluent Toggle row for unified use
-        private void AddToggleRow(string title, string subtitle, bool defaultOn, string regSubKey = null, string regValueName = null)
+        private void AddToggleRow(string title, string subtitle, bool defaultOn, string regSubKey = null, string regValueName = null, string jsonKey = null)
         {
-            var field = new SettingField { Type = SettingFieldType.Toggle, Title = title, Subtitle = subtitle, DefaultOn = defaultOn, RegSubKey = regSubKey, RegValueName = regValueName };
+            var field = new SettingField { Id = jsonKey, Type = SettingFieldType.Toggle, Title = title, Subtitle = subtitle, DefaultOn = defaultOn, RegSubKey = regSubKey, RegValueName = regValueName, JsonKey = jsonKey };
             AddSettingGroup(new List<SettingField> { field });
         }
 
@@ -633,10 +632,9 @@ namespace QFile
                                 // 同步其他依赖控件的可用性（不触发外部事件）
                                 try
                                 {
-                                    // This syncs dependent controls from any toggle, not only the
-                                    // master. A later toggle in the same group therefore overrides
-                                    // the master's effect.
-                                    if (cb.Parent is TableLayoutPanel par)
+                                    // Only the master (the toggle not tagged "DEPENDENT") syncs the
+                                    // dependent controls of its group.
+                                    if (cb.Tag == null && cb.Parent is TableLayoutPanel par)
                                     {
                                         foreach (Control ctrl in par.Controls)
                                         {
@@ -702,7 +700,10 @@ namespace QFile
                 string outjson = jo.ToString(Formatting.None);
                 File.WriteAllText(_localConfigFile, outjson, Encoding.UTF8);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, "保存设置失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
         private void AddComboRow(string title, string subtitle, string[] items, int selectedIndex)

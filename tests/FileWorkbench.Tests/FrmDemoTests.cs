@@ -78,6 +78,9 @@ namespace QFile.Tests
             UiTestHelper.TypePath(_form, "   ");
             Assert.Equal(_root, Bar.CurrentPath);
 
+            UiTestHelper.TypePath(_form, "'");
+            Assert.Equal(_root, Bar.CurrentPath);
+
             var panel = UiTestHelper.Find<FlowLayoutPanel>(Bar);
             UiTestHelper.Raise(panel, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, panel.Width - 5, 5, 0));
             var box = UiTestHelper.Find<TextBox>(Bar);
@@ -98,6 +101,7 @@ namespace QFile.Tests
 
             Assert.Equal(new[] { Path.Combine(_root, "zeta", "inner") }, UiTestHelper.ListPaths(_form));
             Assert.Equal(Path.Combine(_root, "zeta"), Bar.CurrentPath);
+            Assert.True(segment.IsDisposed);
         }
 
         [Fact]

@@ -50,6 +50,7 @@ namespace QFile.Tests
                     toggles[0].Checked = false;
                     dependentsFollowedMaster &= !toggles[1].Enabled && !toggles[2].Enabled;
                     AllControls(settings).OfType<ComboBox>().Single().SelectedIndex = 2;
+                    toggles[4].Checked = true;
                     settings.Close();
                 };
                 timer.Start();
@@ -69,12 +70,31 @@ namespace QFile.Tests
             Assert.True((bool)saved["AutoUpdate"]);
             Assert.Equal("手动更新", (string)saved["UpdateChannel"]);
             Assert.Equal("C:\\", (string)saved["DefaultNewPagePath"]);
+            Assert.True((bool)saved["AdminUsnJournal"]);
 
             using (var settings = new FrmSetting())
             {
                 Assert.True(Toggles(settings)[1].Checked);
+                Assert.True(Toggles(settings)[4].Checked);
                 Assert.Equal("手动更新", AllControls(settings).OfType<ComboBox>().Single().SelectedItem);
             }
+        }
+
+        [Fact]
+        public void StoredTrayToggles_StayEnabledWhileStartupIsOn()
+        {
+            File.WriteAllText(UiTestHelper.ConfigPath, "{\"Startup\":true,\"MinimizeToTray\":false,\"EnableTrayIcon\":false}");
+
+            bool dependentsEnabled;
+            using (var settings = new FrmSetting())
+            {
+                var toggles = Toggles(settings);
+                dependentsEnabled = toggles[1].Enabled && toggles[2].Enabled;
+                // Removes the Run registry value that the stored Startup wrote.
+                toggles[0].Checked = false;
+            }
+
+            Assert.True(dependentsEnabled);
         }
 
         [Fact]
