@@ -62,6 +62,7 @@ namespace QFile.Tests
             Assert.True(dependentsFollowedMaster);
             Assert.Contains(new KeyValuePair<string, object>("Startup", true), changes);
             Assert.Contains(new KeyValuePair<string, object>("UpdateChannel", "手动更新"), changes);
+            Assert.Contains(new KeyValuePair<string, object>("AdminUsnJournal", true), changes);
             var saved = JObject.Parse(File.ReadAllText(UiTestHelper.ConfigPath));
             Assert.Equal("/", (string)saved["SearchBarSelectedDriveRoots"][0]);
             Assert.False((bool)saved["Startup"]);
