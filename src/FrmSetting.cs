@@ -427,12 +427,12 @@ namespace QFile
                         try
                         {
                             // 调整表格以实现文本换行和行高自适应
-                            int minCtrl = 180; // 控制列宽度
+                            int ctrlWidth = 180; // 控制列宽度
                             int inset = tbl.Padding.Left + tbl.Padding.Right + tbl.Margin.Left + tbl.Margin.Right;
-                            // Despite its name, ctrlCol is the width given to the left text cell.
-                            // It is the table width minus 180 for the control column, minus the
-                            // table's own padding and margin, minus 20, and never less than 100.
-                            int ctrlCol = Math.Max(100, tbl.Width - minCtrl - inset - 20);
+                            // The left text cell gets the table width minus 180 for the control
+                            // column, minus the table's own padding and margin, minus 20, and
+                            // never less than 100.
+                            int leftWidth = Math.Max(100, tbl.Width - ctrlWidth - inset - 20);
                             int totalRowsHeight = 0;
                             for (int r = 0; r < tbl.RowCount; r++)
                             {
@@ -441,7 +441,7 @@ namespace QFile
                                 if (leftCtrl != null)
                                 {
                                     // 左侧宽度设置为分配的宽度以触发文本换行
-                                    try { leftCtrl.Width = ctrlCol; } catch { }
+                                    try { leftCtrl.Width = leftWidth; } catch { }
                                     // 确保任何内部的 label 可根据宽度换行
                                     foreach (var inChild in leftCtrl.Controls)
                                     {
@@ -450,7 +450,7 @@ namespace QFile
                                             // A height of 0 in MaximumSize leaves height
                                             // unbounded, so an AutoSize label wraps at this width
                                             // instead of growing wider.
-                                            try { lbl.MaximumSize = new Size(ctrlCol - 10, 0); } catch { }
+                                            try { lbl.MaximumSize = new Size(leftWidth - 10, 0); } catch { }
                                         }
                                     }
                                     try { leftCtrl.PerformLayout(); } catch { }
@@ -531,13 +531,13 @@ namespace QFile
             try
             {
                 // 读取现有 JSON（保持原有结构），并只更新受管控字段
-                JObject joel = new JObject();
+                JObject jo = new JObject();
                 if (File.Exists(_localConfigFile))
                 {
                     string txt = File.ReadAllText(_localConfigFile, Encoding.UTF8);
                     try
                     {
-                        joel = JObject.Parse(txt);
+                        jo = JObject.Parse(txt);
                     }
                     catch
                     {
@@ -545,7 +545,7 @@ namespace QFile
                         var rx = new Regex("\\\"(\\w+)\\\"\\s*:\\s*\\\"([^\\\"]*)\\\"");
                         foreach (Match m in rx.Matches(txt))
                         {
-                            try { joel[m.Groups[1].Value] = m.Groups[2].Value; } catch { }
+                            try { jo[m.Groups[1].Value] = m.Groups[2].Value; } catch { }
                         }
                     }
                 }
@@ -559,15 +559,15 @@ namespace QFile
                         {
                             // Toggles are written as JSON booleans. LoadLocalJson later turns them
                             // into "True" or "False", and bool.TryParse accepts both.
-                            if (f.ControlRef is CheckBox cb) joel[f.JsonKey] = cb.Checked;
+                            if (f.ControlRef is CheckBox cb) jo[f.JsonKey] = cb.Checked;
                         }
                         else if (f.Type == SettingFieldType.Combo)
                         {
-                            if (f.ControlRef is ComboBox cmb) joel[f.JsonKey] = cmb.SelectedItem?.ToString() ?? "";
+                            if (f.ControlRef is ComboBox cmb) jo[f.JsonKey] = cmb.SelectedItem?.ToString() ?? "";
                         }
                         else if (f.Type == SettingFieldType.Text)
                         {
-                            if (f.ControlRef is TextBox tb) joel[f.JsonKey] = tb.Text ?? "";
+                            if (f.ControlRef is TextBox tb) jo[f.JsonKey] = tb.Text ?? "";
                         }
                     }
                     catch { }
@@ -575,7 +575,7 @@ namespace QFile
 
                 try
                 {
-                    string outTxt = joel.ToString(Formatting.None);
+                    string outTxt = jo.ToString(Formatting.None);
                     File.WriteAllText(_localConfigFile, outTxt, Encoding.UTF8);
                 }
                 catch
@@ -584,7 +584,7 @@ namespace QFile
                     var sbOut = new System.Text.StringBuilder();
                     sbOut.Append('{');
                     bool first = true;
-                    foreach (var p in joel.Properties())
+                    foreach (var p in jo.Properties())
                     {
                         if (!first) sbOut.Append(',');
                         first = false;

@@ -585,29 +585,29 @@ namespace QFile
 
             try
             {
-                DriveInfo[] readDrives;
+                DriveInfo[] readyDrives;
                 try
                 {
                     // Only ready drives are listed. Drives that are saved but not ready at the
                     // moment keep their selection, because no menu item exists to uncheck them.
-                    readDrives = DriveInfo.GetDrives()
+                    readyDrives = DriveInfo.GetDrives()
                         .Where(d => d.IsReady)
                         .OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
                         .ToArray();
                 }
                 catch
                 {
-                    readDrives = new DriveInfo[] { };
+                    readyDrives = new DriveInfo[] { };
                 }
 
-                if (readDrives.Length == 0)
+                if (readyDrives.Length == 0)
                 {
                     // A disabled item is shown so the menu is never empty when no drive is ready.
                     _driveMenu.Items.Add(new ToolStripMenuItem("无可用盘符") { Enabled = false });
                     return;
                 }
 
-                foreach (var drive in readDrives)
+                foreach (var drive in readyDrives)
                 {
                     string root = NormalizeDriveRoot(drive.Name);
                     var item = new ToolStripMenuItem(GetDriveMenuText(drive))
