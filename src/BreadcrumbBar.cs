@@ -79,13 +79,13 @@ namespace QFile
             {
                 // Clamps the height to 1..24 so that a very short control still gets a positive,
                 // non-oversized box; at a 36-pixel height this yields 24.
-                int textBoxHeight = Math.Min(ContentHeight, Math.Max(1, ClientSize.Height - 4));
+                int textBoxHeight = Math.Min(ContentHeight, Math.Max(1, ClientSize.Height - ContentTop));
                 // Centers a shrunken box within the 24-pixel content band; for example, a height
                 // of 20 gives a top of 4 + 2 = 6.
-                int top = 4 + Math.Max(0, (ContentHeight - textBoxHeight) / 2);
-                int width = Math.Max(0, ClientSize.Width - 8);
+                int top = ContentTop + Math.Max(0, (ContentHeight - textBoxHeight) / 2);
+                int width = Math.Max(0, ClientSize.Width - 2 * ContentHorizontalPadding);
 
-                _pathTextBox.SetBounds(4, top, width, textBoxHeight);
+                _pathTextBox.SetBounds(ContentHorizontalPadding, top, width, textBoxHeight);
             }
             catch
             {
@@ -210,7 +210,7 @@ namespace QFile
 
             separator.AutoSize = false;
             separator.Width = 18;
-            separator.Height = 24;
+            separator.Height = ContentHeight;
 
             separator.TextAlign = ContentAlignment.MiddleCenter;
             separator.Margin = new Padding(1, 0, 1, 0);
@@ -319,7 +319,7 @@ namespace QFile
             btn.Tag = item.Path;
 
             btn.AutoSize = false;
-            btn.Height = 24;
+            btn.Height = ContentHeight;
             btn.FlatStyle = FlatStyle.Flat;
             btn.BackColor = Color.White;
             btn.ForeColor = Color.FromArgb(40, 40, 40);
